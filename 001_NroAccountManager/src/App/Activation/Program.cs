@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+
+namespace App.Activation;
+
+internal static class Program
+{
+    public static void ConfigureApplication()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+    }
+}
