@@ -41,9 +41,9 @@ namespace NroAccountManager
             int manager;
             using (Process me = Process.GetCurrentProcess()) manager = me.Id;
             // The name is the manager's process id plus 32 random bytes as 64 hex digits, for
-            // example "PELTAVAN.IXSATIA.1234.9F…". That is at most about 89 characters, within the
+            // example "VDONH.IXSATIA.1234.9F…". That is at most about 89 characters, within the
             // 128-character Id limit.
-            PipeName = "PELTAVAN.IXSATIA." + manager + "." + BitConverter.ToString(secret).Replace("-", "");
+            PipeName = "VDONH.IXSATIA." + manager + "." + BitConverter.ToString(secret).Replace("-", "");
             // Id must be set before Validate, because Validate rejects an empty Id.
             profile.Id = PipeName;
             profile.Validate();
