@@ -26,6 +26,7 @@ namespace IxsatiaSuite.Tests
 
         public void Dispose()
         {
+            form.Close();
             form.Dispose();
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\" + vendor, false);
             Directory.Delete(root, true);
@@ -60,6 +61,113 @@ namespace IxsatiaSuite.Tests
             Ui.WithDialogs(() => Ui.Call(reopened, "DeleteAccounts"), dialog => Ui.Answer(dialog, DialogResult.Yes));
             Assert.Empty(AccountStore.Load(store));
             reopened.Dispose();
+        }
+
+        [Fact]
+        public void DashboardRefusesABlankUserAndABadSize()
+        {
+            Ui.Field<TextBox>(form, "password").Text = "x";
+            Assert.Throws<InvalidDataException>(() => Ui.Call(form, "SaveAccount", false));
+            Ui.Field<TextBox>(form, "width").Text = "abc";
+            Assert.Throws<InvalidDataException>(() => Ui.Call(form, "SaveSize"));
+            Assert.False(File.Exists(Path.Combine(root, "Data", "Size")));
+        }
+
+        [Fact]
+        public void SizeOkWritesTheSizeFileAndSettings()
+        {
+            Ui.Field<TextBox>(form, "width").Text = " 1280 ";
+            Ui.Field<TextBox>(form, "height").Text = "720";
+            Ui.Call(form, "SaveSize");
+            Assert.Equal("1280x720", File.ReadAllText(Path.Combine(root, "Data", "Size")));
+            Assert.Equal(720, ManagerSettings.Load(Path.Combine(root, "Data", "IXSATIA.settings.json")).Height);
+        }
+
+        [Fact]
+        public void StartShowsFiveTabsTheLinkServerAndResources()
+        {
+            form.Show();
+            for (int i = 0; i < 50 && Ui.Field<LinkServer>(form, "server") == null; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            Assert.Equal(5, Ui.Field<TabControl>(form, "tabs").TabCount);
+            Assert.Equal(772, Ui.Field<LinkServer>(form, "server").Port);
+            Assert.StartsWith("IXSATIA sẵn sàng", Ui.Field<ToolStripStatusLabel>(form, "status").Text);
+            System.Threading.Thread.Sleep(300);
+            Ui.Call(form, "UpdateResourceDisplay");
+            Assert.EndsWith("%", Ui.Field<Label>(form, "cpuUsage").Text);
+            Assert.EndsWith("%", Ui.Field<Label>(form, "ramUsage").Text);
+            Assert.InRange(Ui.Field<ProgressBar>(form, "ramBar").Value, 1, 100);
+        }
+
+        [Fact]
+        public void ClearDataEmptiesOnlyTheGameCache()
+        {
+            File.WriteAllText(Path.Combine(root, "Game.exe"), "");
+            File.WriteAllText(Path.Combine(root, "Game_Data", "globalgamemanagers"), "");
+            Directory.CreateDirectory(Path.Combine(root, "Data Game", "cache"));
+            File.WriteAllText(Path.Combine(root, "Data Game", "file"), "");
+            Ui.WithDialogs(() => Ui.Call(form, "ClearGameData"), dialog => Ui.Answer(dialog, DialogResult.Yes));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root, "Data Game")));
+            Assert.True(Directory.Exists(Path.Combine(root, "Data")));
+        }
+
+        [Fact]
+        public void ClearDataNeedsTheGameBesideTheManager()
+        {
+            Assert.Throws<FileNotFoundException>(() => Ui.Call(form, "ClearGameData"));
+        }
+
+        [Fact]
+        public void ContactFallsBackToAMessage()
+        {
+            List<string> seen = Ui.WithDialogs(() => Ui.Call(form, "OpenContact"), dialog => Ui.Answer(dialog, DialogResult.OK));
+            Assert.StartsWith("Liên hệ", Assert.Single(seen));
+        }
+
+        [Fact]
+        public void ControlGameSavesTextSettings()
+        {
+            TabPage page = Ui.Field<TabControl>(form, "tabs").TabPages[1];
+            Ui.Find<TextBox>(page, "V.Norritec").Text = "xin chao";
+            Ui.Click(Ui.All(page).OfType<Button>().First(button => button.Text == "Update"));
+            Assert.Equal("xin chao", File.ReadAllText(Path.Combine(root, "Data", "AutoChat")));
+            Assert.Equal("xin chao", ManagerSettings.Load(Path.Combine(root, "Data", "IXSATIA.settings.json")).Chat);
+            Assert.StartsWith("Đã lưu cấu hình", Ui.Field<ToolStripStatusLabel>(form, "status").Text);
+        }
+
+        [Fact]
+        public void AccountUpFlagsExcludeEachOtherAndWriteTheModFile()
+        {
+            Ui.Find<CheckBox>(Ui.Field<TabControl>(form, "tabs").TabPages[2], "Wallpaper").Checked = true;
+            ManagerSettings saved = ManagerSettings.Load(Path.Combine(root, "Data", "IXSATIA.settings.json"));
+            Assert.True(saved.Flags[1]);
+            Assert.False(saved.Flags[0]);
+            Assert.StartsWith("0|0|0|", File.ReadAllText(Path.Combine(root, "Data", "Mod")));
+        }
+
+        [Fact]
+        public void AutoItemIsAddedThenToggledInTheRegistry()
+        {
+            Ui.WithDialogs(() => Ui.Click(Ui.Find<Button>(Ui.Field<TabControl>(form, "tabs").TabPages[2], "+ Thêm item")), dialog =>
+            {
+                TextBox[] boxes = Ui.All(dialog).OfType<TextBox>().ToArray();
+                boxes[0].Text = "Capsule"; boxes[1].Text = "521";
+                Ui.Click(Ui.Find<Button>(dialog, "OK"));
+            });
+            IxsatiaWindowsPreferences preferences = new IxsatiaWindowsPreferences(@"Software\" + vendor + @"\Game");
+            CustomAutoItem item = CustomAutoItems.Decode(preferences.Read("Game1.IXSATIA.CustomItems.v1")).Single();
+            Assert.Equal(521, item.Id);
+            Assert.False(item.Enabled);
+            ((CheckBox)Ui.All(form).First(control => control.Name == "CustomItem_521")).Checked = true;
+            Assert.True(CustomAutoItems.Decode(preferences.Read("Game1.IXSATIA.CustomItems.v1")).Single().Enabled);
+        }
+
+        [Fact]
+        public void TutorialAndInformationTabsShowTheirTexts()
+        {
+            TabControl tabs = Ui.Field<TabControl>(form, "tabs");
+            TextBox tutorial = (TextBox)Ui.All(tabs.TabPages[3]).Single(control => control.Name == "TutorialCommands");
+            Assert.StartsWith("1. Phím Tắt\r\n", tutorial.Text);
+            Assert.Contains(Ui.All(tabs.TabPages[4]), control => control.Text.StartsWith("Nếu Ae Muốn Donate"));
         }
     }
 }

@@ -27,6 +27,12 @@ namespace IxsatiaSuite.Tests
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
+        /// <summary>A click as the button raises it, whether or not its form is on screen.</summary>
+        public static void Click(Button button)
+        {
+            Call(button, "OnClick", EventArgs.Empty);
+        }
+
         public static IEnumerable<Control> All(Control parent)
         {
             foreach (Control child in parent.Controls)
