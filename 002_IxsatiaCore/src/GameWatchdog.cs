@@ -1,14 +1,5 @@
 namespace Ixsatia.Core;
 
-public enum GameWatchdogState
-{
-    Unknown,
-    Healthy,
-    Suspect,
-    Frozen,
-    Suppressed,
-}
-
 public sealed record GameWatchdogResult(GameWatchdogState State, TimeSpan Silence, bool RestartRecommended);
 
 public sealed class GameHangWatchdog : IDisposable

@@ -73,8 +73,8 @@ public sealed class IxsatiaLicenseClient : IDisposable
             var message = "LicenseMissing"; try { using var doc = JsonDocument.Parse(body); if (doc.RootElement.TryGetProperty("message", out var m)) message = m.GetString() ?? message; } catch { }
             throw new LicenseException(message, LicenseState.ServerUnavailable);
         }
-        var envelope = EnvelopeJson(body);
-        return verifier.Verify(envelope, identity.DeviceId, PayloadJson(envelope));
+        // The lease must carry back the nonce this request sent.
+        return verifier.Verify(EnvelopeJson(body), identity.DeviceId, nonce);
     }
     private static string EnvelopeJson(string json)
     {
