@@ -25,13 +25,13 @@ internal sealed class GameServerForm : Form
         Text = StringTable.GetString274();
         Width = 780; Height = 390;
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = MainForm.BackgroundColour; ForeColor = MainForm.TextColour; Font = new Font(StringTable.GetString087(), 10);
+        BackColor = MainForm.BackgroundColor; ForeColor = MainForm.TextColor; Font = new Font(StringTable.GetString087(), 10);
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 3, RowCount = 7 };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 85));
         AddFilePicker(layout, 0, StringTable.GetString275(), executable, settings.GameExe);
-        var listLabel = new Label { Text = StringTable.GetString276(), AutoSize = true, ForeColor = MainForm.MutedTextColour };
+        var listLabel = new Label { Text = StringTable.GetString276(), AutoSize = true, ForeColor = MainForm.MutedTextColor };
         layout.Controls.Add(listLabel, 0, 1); layout.SetColumnSpan(listLabel, 3);
         layout.Controls.Add(list, 0, 2); layout.SetRowSpan(list, 3);
         layout.Controls.Add(new Label { Text = StringTable.GetString277(), AutoSize = true }, 1, 2);
