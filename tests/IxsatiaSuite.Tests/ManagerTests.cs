@@ -120,7 +120,7 @@ namespace IxsatiaSuite.Tests
         public void ContactFallsBackToAMessage()
         {
             List<string> seen = Ui.WithDialogs(() => Ui.Call(form, "OpenContact"), dialog => Ui.Answer(dialog, DialogResult.OK));
-            Assert.StartsWith("Liên hệ", Assert.Single(seen));
+            Assert.Equal("Mở trình duyệt và truy cập: https://zalo.me/0900000000", Assert.Single(seen));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -49,27 +50,44 @@ namespace IxsatiaSuite.Tests
 
         /// <summary>
         /// Runs action on the UI thread; each modal dialog it opens is handed to answer, which must
-        /// close it. Returns the dialogs' captions and texts as seen.
+        /// close it. Returns the dialogs' captions and texts as seen; a failed answer closes its
+        /// dialog and is thrown once action returns.
         /// </summary>
         public static List<string> WithDialogs(Action action, Action<Form> answer)
         {
+            return WithDialogs(action, dialog => { answer(dialog); return Task.CompletedTask; });
+        }
+
+        public static List<string> WithDialogs(Action action, Func<Form, Task> answer)
+        {
             List<string> seen = new List<string>();
+            Exception failure = null;
             HashSet<Form> known = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             using (Timer timer = new Timer { Interval = 100 })
             {
-                timer.Tick += delegate
+                timer.Tick += async delegate
                 {
-                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !known.Contains(f) && f.Visible).ToList())
+                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !known.Contains(f) && f.Visible && f.Modal).ToList())
                     {
                         known.Add(dialog);
-                        seen.Add(string.Join(" ", new[] { dialog.Text }.Concat(All(dialog).Select(c => c.Text))));
-                        answer(dialog);
+                        // A message box is seen as its text (Mono draws it from "msgbox_text"), any other dialog as its caption.
+                        FieldInfo message = dialog.GetType().GetField("msgbox_text", Any);
+                        seen.Add(message != null ? (string)message.GetValue(dialog) : dialog.Text);
+                        try { await answer(dialog); }
+                        catch (Exception e) { failure = failure ?? e; dialog.Close(); }
                     }
                 };
                 timer.Start();
                 action();
             }
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
             return seen;
+        }
+
+        /// <summary>Runs the window's events until done says so, for at most five seconds.</summary>
+        public static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 250 && !done(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
         }
 
         public static void Answer(Form dialog, DialogResult result)
