@@ -155,6 +155,17 @@ namespace IxsatiaSuite.Tests
         }
 
         [Fact]
+        public async Task AcceptLeaseTakesALeaseForTheNonceItsEnvelopeNames()
+        {
+            string envelope = TestLicenseServer.Envelope(TestLicenseServer.Payload(device.DeviceId, "n1", clock.UtcNow.AddSeconds(-1)));
+            string named = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"PayloadJson\":\"n1\"}"));
+            LicenseLease lease = await client.AcceptLeaseAsync(envelope.TrimEnd('}') + ",\"Payload\":\"" + named + "\"}");
+            Assert.Equal("n1", lease.ClientNonce);
+            Assert.Equal(LicenseState.Active, client.State);
+            Assert.True(client.CanControl);
+        }
+
+        [Fact]
         public void CanonicalRequestIsOneFieldALine()
         {
             Assert.Equal(LicenseEncoding.LeaseContext + "\nverify\ndev\nlease\n1700000000\nnonce\nEd25519\n\n",
