@@ -57,8 +57,6 @@ namespace IxsatiaSuite.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         }
 
-        static T Named<T>(Form form, string field) where T : Control => Ui.Field<T>(form, field);
-
         [Fact]
         public void StartAsksForActivationThenShowsTheWindow()
         {
@@ -82,12 +80,12 @@ namespace IxsatiaSuite.Tests
                 Ui.WithDialogs(() => main.Show(), async dialog =>
                 {
                     Assert.IsType<ActivationForm>(dialog);
-                    Named<TextBox>(dialog, "keyTextBox").Text = " ";
+                    Ui.Field<TextBox>(dialog, "keyTextBox").Text = " ";
                     await (Task)Ui.Call(dialog, "SubmitAsync");
-                    Assert.Equal(StringTable.GetString289(), Named<Label>(dialog, "statusLabel").Text);
-                    Named<TextBox>(dialog, "keyTextBox").Text = " KEY-1 ";
+                    Assert.Equal(StringTable.GetString289(), Ui.Field<Label>(dialog, "statusLabel").Text);
+                    Ui.Field<TextBox>(dialog, "keyTextBox").Text = " KEY-1 ";
                     await (Task)Ui.Call(dialog, "SubmitAsync");
-                    Assert.Equal(StringTable.GetString170(), Named<Label>(dialog, "statusLabel").Text);
+                    Assert.Equal(StringTable.GetString170(), Ui.Field<Label>(dialog, "statusLabel").Text);
                     dialog.Close();
                 });
                 lock (requests) Assert.Equal(new[] { "/api/license/activate" }, requests);
@@ -102,14 +100,14 @@ namespace IxsatiaSuite.Tests
             {
                 Ui.WithDialogs(() => Ui.Call(main, "ShowLicence"), async dialog =>
                 {
-                    Assert.Equal(StringTable.GetString163(), Named<Label>(dialog, "statusLabel").Text);
-                    Assert.Equal(StringTable.GetString156(), Named<Label>(dialog, "expiryLabel").Text);
+                    Assert.Equal(StringTable.GetString163(), Ui.Field<Label>(dialog, "statusLabel").Text);
+                    Assert.Equal(StringTable.GetString156(), Ui.Field<Label>(dialog, "expiryLabel").Text);
                     await (Task)Ui.Call(dialog, "RefreshAsync");
-                    Assert.Equal(StringTable.GetString291(), Named<Label>(dialog, "messageLabel").Text);
-                    Named<TextBox>(dialog, "keyTextBox").Text = "KEY-1";
+                    Assert.Equal(StringTable.GetString291(), Ui.Field<Label>(dialog, "messageLabel").Text);
+                    Ui.Field<TextBox>(dialog, "keyTextBox").Text = "KEY-1";
                     await (Task)Ui.Call(dialog, "ActivateAsync");
-                    Assert.Equal(StringTable.GetString170(), Named<Label>(dialog, "messageLabel").Text);
-                    Assert.Equal("KEY-1", Named<TextBox>(dialog, "keyTextBox").Text);
+                    Assert.Equal(StringTable.GetString170(), Ui.Field<Label>(dialog, "messageLabel").Text);
+                    Assert.Equal("KEY-1", Ui.Field<TextBox>(dialog, "keyTextBox").Text);
                     dialog.Close();
                 });
                 lock (requests) Assert.Equal(new[] { "/api/license/verify", "/api/license/activate" }, requests);
