@@ -46,7 +46,7 @@ public sealed class GameHangWatchdog : IDisposable
             // Frozen is tested before Suspect, so a silence past both thresholds reports Frozen.
             // With the defaults, 20s is Frozen and 7s is Suspect.
             if (silence >= frozenAfter)
-                return new(GameWatchdogState.Frozen, silence, false);
+                return new(GameWatchdogState.Frozen, silence, true);
             if (silence >= suspectAfter)
                 return new(GameWatchdogState.Suspect, silence, false);
             return new(GameWatchdogState.Healthy, silence, false);

@@ -39,7 +39,7 @@ public sealed class IxsatiaLicenseClient : IDisposable
             // failure.
             this.licenseKey = null;
         }
-        catch { this.licenseKey = null; throw; }
+        catch (Exception ex) { this.licenseKey = null; fail(ex); throw; }
     }
     public async Task EnsureActiveAsync(string activationCode, CancellationToken cancel = default)
     {
@@ -51,7 +51,11 @@ public sealed class IxsatiaLicenseClient : IDisposable
     /// No key is sent, so the key hash in the signed string is empty. Without a lease, the lease id
     /// is empty too.
     /// </summary>
-    public async Task RefreshAsync(CancellationToken cancel = default) => accept(await PostAsync("verify", null, lease?.LeaseId ?? "", cancel), LicenseState.Active);
+    public async Task RefreshAsync(CancellationToken cancel = default)
+    {
+        try { accept(await PostAsync("verify", null, lease?.LeaseId ?? "", cancel), LicenseState.Active); }
+        catch (Exception ex) { fail(ex); throw; }
+    }
     private async Task<LicenseLease> PostAsync(string action, string? key, string leaseId, CancellationToken cancel)
     {
         // A new 32-byte nonce is used for every request.
@@ -94,6 +98,11 @@ public sealed class IxsatiaLicenseClient : IDisposable
     /// The monotonic timestamp set here is the starting point of the Grace offline window.
     /// </summary>
     private void accept(LicenseLease candidate, string state) { lease = candidate; lastSuccessMonotonic = clock.Timestamp; State = state; LastError = null; }
+    /// <summary>
+    /// A failed call keeps the server's code from a refusal, or else the failure's message, until
+    /// a success clears it.
+    /// </summary>
+    private void fail(Exception failure) => LastError = failure is LicenseException refusal ? refusal.Code : failure.Message;
     public async Task<LicenseLease> AcceptLeaseAsync(string envelope, CancellationToken cancel = default) { var candidate = verifier.Verify(envelope, identity.DeviceId, PayloadJson(envelope), clock.UtcNow); accept(candidate, LicenseState.Active); await Task.CompletedTask; return candidate; }
     public void Dispose() => http.Dispose();
 }

@@ -81,8 +81,10 @@ namespace IxsatiaSuite.Tests
             watchdog.ObserveHeartbeat(now);
             Assert.Equal(GameWatchdogState.Healthy, watchdog.Evaluate(now.AddSeconds(4)).State);
             Assert.Equal(GameWatchdogState.Suspect, watchdog.Evaluate(now.AddSeconds(5)).State);
+            Assert.False(watchdog.Evaluate(now.AddSeconds(5)).RestartRecommended);
             Assert.Equal(TimeSpan.FromSeconds(20), watchdog.Evaluate(now.AddSeconds(20)).Silence);
             Assert.Equal(GameWatchdogState.Frozen, watchdog.Evaluate(now.AddSeconds(20)).State);
+            Assert.True(watchdog.Evaluate(now.AddSeconds(20)).RestartRecommended);
             watchdog.ResetAfterRestart(now);
             Assert.Equal(GameWatchdogState.Unknown, watchdog.Evaluate(now.AddSeconds(20)).State);
             watchdog.SetSessionState(true, true, true, false);

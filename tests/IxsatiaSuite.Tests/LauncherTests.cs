@@ -89,6 +89,12 @@ namespace IxsatiaSuite.Tests
                     dialog.Close();
                 });
                 lock (requests) Assert.Equal(new[] { "/api/license/activate" }, requests);
+                Assert.Equal("wrong_device", Ui.Field<IxsatiaLicenseClient>(main, "client").LastError);
+                Ui.WithDialogs(() => Ui.Call(main, "ShowLicence"), dialog =>
+                {
+                    Assert.Equal(StringTable.GetString159(), Ui.Field<Label>(dialog, "messageLabel").Text);
+                    dialog.Close();
+                });
                 main.Close();
             }
         }
@@ -200,6 +206,9 @@ namespace IxsatiaSuite.Tests
                     DataGridView grid = Ui.Field<DataGridView>(dialog, "grid");
                     grid.Rows.Add("127.0.0.1", "1080", "user", "secret", "");
                     grid.Rows.Add("127.0.0.2", "1081", "", "", "");
+                    grid.CurrentCell = grid.Rows[2].Cells[0];
+                    Ui.Click(Ui.All(dialog).OfType<Button>().Single(b => b.Name == StringTable.GetString259()));
+                    Assert.True(grid.Rows[2].IsNewRow);
                     grid.CurrentCell = grid.Rows[0].Cells[0];
                     Ui.Click(Ui.All(dialog).OfType<Button>().Single(b => b.Name == StringTable.GetString261()));
                     Assert.Equal("127.0.0.2", grid.Rows[0].Cells[0].Value);

@@ -115,8 +115,13 @@ namespace IxsatiaSuite.Tests
             server.Respond = (path, body) => TestLicenseServer.Json(HttpStatusCode.Forbidden, "{\"message\":\"license_revoked\"}");
             LicenseException refused = await Assert.ThrowsAsync<LicenseException>(() => client.ActivateAsync("KEY-1"));
             Assert.Equal("license_revoked", refused.Code);
+            Assert.Equal("license_revoked", client.LastError);
             server.Respond = (path, body) => TestLicenseServer.Json(HttpStatusCode.InternalServerError, "<html>");
             Assert.Equal("LicenseMissing", (await Assert.ThrowsAsync<LicenseException>(() => client.RefreshAsync())).Code);
+            Assert.Equal("LicenseMissing", client.LastError);
+            server.Respond = (path, body) => throw new HttpRequestException("offline");
+            await Assert.ThrowsAsync<HttpRequestException>(() => client.RefreshAsync());
+            Assert.Equal("offline", client.LastError);
             Assert.Equal("LicenseMissing", (await Assert.ThrowsAsync<LicenseException>(() => client.ActivateAsync(" "))).Code);
             Assert.Equal(LicenseState.NotActivated, client.State);
             Assert.False(client.CanControl);

@@ -75,7 +75,7 @@ internal sealed class ProxyEditorForm : Form
         grid.EndEdit();
         var i = grid.CurrentRow?.Index ?? -1; var to = i + direction;
         // With three data rows, Count is 4, so the target must be 0 to 2.
-        if (i < 0 || to < 0 || to >= grid.Rows.Count - 1) return; // preserve the WinForms new-row placeholder.
+        if (i < 0 || i >= grid.Rows.Count - 1 || to < 0 || to >= grid.Rows.Count - 1) return; // preserve the WinForms new-row placeholder.
         var values = grid.Rows[i].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray();
         // Moving the current cell to the new row lets repeated clicks keep moving the same row.
         grid.Rows.RemoveAt(i); grid.Rows.Insert(to, values); grid.CurrentCell = grid.Rows[to].Cells[0];
