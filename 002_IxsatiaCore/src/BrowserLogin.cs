@@ -123,7 +123,7 @@ public sealed class BrowserLogin
         {
             if (name.StartsWith("IXSATIA_AUTH_", StringComparison.OrdinalIgnoreCase) || name.StartsWith("IXSATIA_MOD_", StringComparison.OrdinalIgnoreCase) || name == "IXSATIA_AUTOMATION_ADDRESS" || name == "IXSATIA_AUTOMATION_TOKEN" || name == "IXSATIA_AUTOMATION_CONFIG") p.Environment.Remove(name);
         }
-        foreach (var part in new[] { "--sun.net.httpserver.maxReqTime=5", "--sun.net.httpserver.maxRspTime=5", "-Djdk.internal.httpclient.disableHostnameVerification=false", "-Djava.net.useSystemProxies=false", helper, "exchange" }) p.ArgumentList.Add(part);
+        foreach (var part in new[] { "-Dsun.net.httpserver.maxReqTime=5", "-Dsun.net.httpserver.maxRspTime=5", "-Djdk.internal.httpclient.disableHostnameVerification=false", "-Djava.net.useSystemProxies=false", helper, "exchange" }) p.ArgumentList.Add(part);
         using var source = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         // Thirty-five seconds covers writing, reading and process exit.
         source.CancelAfter(TimeSpan.FromSeconds(35));

@@ -145,9 +145,9 @@ public sealed record ModDiscoveryRecord(
             && Pid > 0
             && Port is >= 1 and <= 65535
             && ProtocolVersion >= 1
-            && ModVersion.Length <= 64
-            && ServerId.Length <= 128
-            && PlayerName.Length <= 256;
+            && ModVersion is { Length: <= 64 }
+            && ServerId is { Length: <= 128 }
+            && PlayerName is { Length: <= 256 };
 
     /// <summary>Deserializes one descriptor from JSON.</summary>
     public static ModDiscoveryRecord FromJson(string json)

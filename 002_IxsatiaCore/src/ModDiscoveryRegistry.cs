@@ -135,7 +135,8 @@ public sealed class ModDiscoveryRegistry
                 {
                     File.Delete(path);
                 }
-                catch (IOException)
+                catch (Exception deleteFailure) when (
+                    deleteFailure is IOException or UnauthorizedAccessException)
                 {
                 }
             }

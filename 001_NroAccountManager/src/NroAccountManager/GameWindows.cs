@@ -26,16 +26,18 @@ public sealed class GameWindows
     }
     Process Open(Entry entry)
     {
+        Process p=null;
         try
         {
-            var p=Process.GetProcessById(entry.Id);
+            p=Process.GetProcessById(entry.Id);
             // A process id can be reused, so the start time and path recorded by Track must both
-            // still match. Otherwise the process is disposed and null is returned.
+            // still match. Otherwise, or when reading them fails, the process is disposed and null
+            // is returned.
             if(!p.HasExited&&p.StartTime==entry.Started&&
                 string.Equals(ExecutablePath(p),entry.Path,StringComparison.OrdinalIgnoreCase))return p;
-            p.Dispose();
         }
         catch(ArgumentException){}catch(InvalidOperationException){}catch(Win32Exception){}
+        p?.Dispose();
         return null;
     }
     public int CloseAll(){var n=0;foreach(var entry in owned) using(var p=Open(entry))if(p!=null&&p.CloseMainWindow())n++;return n;}

@@ -100,10 +100,14 @@ namespace NroAccountManager
                             waiting = candidate;
                         }
                         Task connect = candidate.WaitForConnectionAsync();
-                        // The connection wait is polled every 2 s. Listening ends once disposed or
-                        // once the bound child has exited or no longer matches.
+                        // The connection wait is polled every 2 s. Listening ends once disposed, or
+                        // faults Consumed once the bound child has exited or no longer matches.
                         while ((await Task.WhenAny(connect, Task.Delay(2000)).ConfigureAwait(false)) != connect)
-                            if (stopped || (childPid > 0 && !IsChild((uint)childPid))) return;
+                            if (stopped || (childPid > 0 && !IsChild((uint)childPid)))
+                            {
+                                if (!stopped) consumed.TrySetException(new IOException("Kênh khởi chạy IXSATIA đã đóng."));
+                                return;
+                            }
                         await connect.ConfigureAwait(false);
 
                         uint pid;
