@@ -58,7 +58,7 @@ namespace IxsatiaSuite.Tests
         }
 
         [Fact]
-        public void StartAsksForActivationThenShowsTheWindow()
+        public void StartAsksForActivationThenShowsTheWindow() => Ui.Run(() =>
         {
             using (MainForm main = new MainForm())
             {
@@ -70,10 +70,10 @@ namespace IxsatiaSuite.Tests
                 Assert.StartsWith(data, AppSettings.DataDirectory);
                 main.Close();
             }
-        }
+        });
 
         [Fact]
-        public void ActivationRefusesABlankKeyAndShowsTheServersRefusal()
+        public void ActivationRefusesABlankKeyAndShowsTheServersRefusal() => Ui.Run(() =>
         {
             using (MainForm main = new MainForm())
             {
@@ -97,10 +97,10 @@ namespace IxsatiaSuite.Tests
                 });
                 main.Close();
             }
-        }
+        });
 
         [Fact]
-        public void LicenceStatusShowsTheStateAndRefreshes()
+        public void LicenceStatusShowsTheStateAndRefreshes() => Ui.Run(() =>
         {
             using (MainForm main = new MainForm())
             {
@@ -118,7 +118,7 @@ namespace IxsatiaSuite.Tests
                 });
                 lock (requests) Assert.Equal(new[] { "/api/license/verify", "/api/license/activate" }, requests);
             }
-        }
+        });
 
         /// <summary>A game beside the Java runtime ResolveJava looks for.</summary>
         string Game()
@@ -131,7 +131,7 @@ namespace IxsatiaSuite.Tests
         }
 
         [Fact]
-        public void GameAndServersAreEditedAddedAndSaved()
+        public void GameAndServersAreEditedAddedAndSaved() => Ui.Run(() =>
         {
             string game = Game();
             using (MainForm main = new MainForm())
@@ -156,12 +156,12 @@ namespace IxsatiaSuite.Tests
             Assert.Equal(Path.Combine(data, "game", "Manthe", "bin", "java.exe"), saved.JavaExe);
             Assert.Equal(new[] { "Local 127.0.0.1 7600 7503", StringTable.GetString035() + " " + StringTable.GetString036() + " 7502 7503", StringTable.GetString279() + " " + StringTable.GetString392() + " 7502 7503" },
                 saved.Servers.Select(s => s.Name + " " + s.Host + " " + s.TcpPort + " " + s.UdpPort));
-        }
+        });
 
         [Theory]
         [InlineData("example.org", "7600")]
         [InlineData("127.0.0.1", "65536")]
-        public void ServerUpdateRefusesAHostNameOrABadPort(string host, string port)
+        public void ServerUpdateRefusesAHostNameOrABadPort(string host, string port) => Ui.Run(() =>
         {
             using (GameServerForm form = new GameServerForm(AppSettings.Load()))
             {
@@ -175,10 +175,10 @@ namespace IxsatiaSuite.Tests
                 Assert.Equal("String391", Assert.Single(seen));
                 Assert.Equal(StringTable.GetString033(), Ui.Field<List<GameServer>>(form, "working")[0].Host);
             }
-        }
+        });
 
         [Fact]
-        public void SaveNeedsAnExecutableAndItsJava()
+        public void SaveNeedsAnExecutableAndItsJava() => Ui.Run(() =>
         {
             string game = Game();
             File.Delete(Path.Combine(data, "game", "Manthe", "bin", "java.exe"));
@@ -194,10 +194,10 @@ namespace IxsatiaSuite.Tests
                 Assert.Equal(new[] { "String394", "String393" }, seen);
                 Assert.Equal(DialogResult.None, form.DialogResult);
             }
-        }
+        });
 
         [Fact]
-        public void ProxiesAreMovedDeletedAndSaved()
+        public void ProxiesAreMovedDeletedAndSaved() => Ui.Run(() =>
         {
             using (MainForm main = new MainForm())
             {
@@ -217,13 +217,13 @@ namespace IxsatiaSuite.Tests
                 });
             }
             Assert.Equal(new[] { new SocksProxy("127.0.0.2", 1081, "", "") }, AppSettings.Load().Proxies);
-        }
+        });
 
         [Theory]
         [InlineData("1080", "127.0.0.1", "String269")]
         [InlineData("port", "127.0.0.2", "String268")]
         [InlineData("0", "127.0.0.2", "Proxy port must be 1 to 65535.")]
-        public void ProxyChecksAnswerInTheStatusLine(string port, string secondHost, string message)
+        public void ProxyChecksAnswerInTheStatusLine(string port, string secondHost, string message) => Ui.Run(() =>
         {
             using (ProxyEditorForm form = new ProxyEditorForm(AppSettings.Load(), new ProxyPool(Ui.TempRoot())))
             {
@@ -234,7 +234,7 @@ namespace IxsatiaSuite.Tests
                 Assert.Equal(message, Ui.Field<Label>(form, "status").Text);
                 Assert.Equal(DialogResult.None, form.DialogResult);
             }
-        }
+        });
 
         [Fact]
         public void SettingsRoundTripThroughSaveAndParse()

@@ -58,7 +58,7 @@ namespace IxsatiaSuite.Tests
         }
 
         [Fact]
-        public void LinkedGamesGetTheirTextsAndCommandsByUserServerAndMode()
+        public void LinkedGamesGetTheirTextsAndCommandsByUserServerAndMode() => Ui.Run(() =>
         {
             Directory.CreateDirectory(Path.Combine(root, "Game_Data"));
             File.WriteAllLines(Path.Combine(root, "Game_Data", "app.info"), new[] { "IxsatiaTests" + Guid.NewGuid().ToString("N"), "Game" });
@@ -94,7 +94,7 @@ namespace IxsatiaSuite.Tests
                 Assert.Equal("Một cửa sổ game đã ngắt liên kết.", Ui.Field<ToolStripStatusLabel>(form, "status").Text);
                 form.Close();
             }
-        }
+        });
 
         static int Command(string line)
         {

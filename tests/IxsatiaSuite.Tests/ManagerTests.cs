@@ -21,19 +21,18 @@ namespace IxsatiaSuite.Tests
             // The game's app.info names the registry key the manager keeps its per-account data under.
             Directory.CreateDirectory(Path.Combine(root, "Game_Data"));
             File.WriteAllLines(Path.Combine(root, "Game_Data", "app.info"), new[] { vendor, "Game" });
-            form = new MainForm(root, null);
+            form = Ui.Run(() => new MainForm(root, null));
         }
 
         public void Dispose()
         {
-            form.Close();
-            form.Dispose();
+            Ui.Run(() => { form.Close(); form.Dispose(); });
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\" + vendor, false);
             Directory.Delete(root, true);
         }
 
         [Fact]
-        public void DashboardAddsEditsAndDeletesAccounts()
+        public void DashboardAddsEditsAndDeletesAccounts() => Ui.Run(() =>
         {
             Ui.Field<TextBox>(form, "username").Text = "alice";
             Ui.Field<TextBox>(form, "password").Text = "pa55word";
@@ -61,30 +60,30 @@ namespace IxsatiaSuite.Tests
             Ui.WithDialogs(() => Ui.Call(reopened, "DeleteAccounts"), dialog => Ui.Answer(dialog, DialogResult.Yes));
             Assert.Empty(AccountStore.Load(store));
             reopened.Dispose();
-        }
+        });
 
         [Fact]
-        public void DashboardRefusesABlankUserAndABadSize()
+        public void DashboardRefusesABlankUserAndABadSize() => Ui.Run(() =>
         {
             Ui.Field<TextBox>(form, "password").Text = "x";
             Assert.Throws<InvalidDataException>(() => Ui.Call(form, "SaveAccount", false));
             Ui.Field<TextBox>(form, "width").Text = "abc";
             Assert.Throws<InvalidDataException>(() => Ui.Call(form, "SaveSize"));
             Assert.False(File.Exists(Path.Combine(root, "Data", "Size")));
-        }
+        });
 
         [Fact]
-        public void SizeOkWritesTheSizeFileAndSettings()
+        public void SizeOkWritesTheSizeFileAndSettings() => Ui.Run(() =>
         {
             Ui.Field<TextBox>(form, "width").Text = " 1280 ";
             Ui.Field<TextBox>(form, "height").Text = "720";
             Ui.Call(form, "SaveSize");
             Assert.Equal("1280x720", File.ReadAllText(Path.Combine(root, "Data", "Size")));
             Assert.Equal(720, ManagerSettings.Load(Path.Combine(root, "Data", "IXSATIA.settings.json")).Height);
-        }
+        });
 
         [Fact]
-        public void StartShowsFiveTabsTheLinkServerAndResources()
+        public void StartShowsFiveTabsTheLinkServerAndResources() => Ui.Run(() =>
         {
             form.Show();
             for (int i = 0; i < 50 && Ui.Field<LinkServer>(form, "server") == null; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
@@ -96,10 +95,10 @@ namespace IxsatiaSuite.Tests
             Assert.EndsWith("%", Ui.Field<Label>(form, "cpuUsage").Text);
             Assert.EndsWith("%", Ui.Field<Label>(form, "ramUsage").Text);
             Assert.InRange(Ui.Field<ProgressBar>(form, "ramBar").Value, 1, 100);
-        }
+        });
 
         [Fact]
-        public void ClearDataEmptiesOnlyTheGameCache()
+        public void ClearDataEmptiesOnlyTheGameCache() => Ui.Run(() =>
         {
             File.WriteAllText(Path.Combine(root, "Game.exe"), "");
             File.WriteAllText(Path.Combine(root, "Game_Data", "globalgamemanagers"), "");
@@ -108,23 +107,23 @@ namespace IxsatiaSuite.Tests
             Ui.WithDialogs(() => Ui.Call(form, "ClearGameData"), dialog => Ui.Answer(dialog, DialogResult.Yes));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root, "Data Game")));
             Assert.True(Directory.Exists(Path.Combine(root, "Data")));
-        }
+        });
 
         [Fact]
-        public void ClearDataNeedsTheGameBesideTheManager()
+        public void ClearDataNeedsTheGameBesideTheManager() => Ui.Run(() =>
         {
             Assert.Throws<FileNotFoundException>(() => Ui.Call(form, "ClearGameData"));
-        }
+        });
 
         [Fact]
-        public void ContactFallsBackToAMessage()
+        public void ContactFallsBackToAMessage() => Ui.Run(() =>
         {
             List<string> seen = Ui.WithDialogs(() => Ui.Call(form, "OpenContact"), dialog => Ui.Answer(dialog, DialogResult.OK));
             Assert.Equal("Mở trình duyệt và truy cập: https://zalo.me/0900000000", Assert.Single(seen));
-        }
+        });
 
         [Fact]
-        public void ControlGameSavesTextSettings()
+        public void ControlGameSavesTextSettings() => Ui.Run(() =>
         {
             TabPage page = Ui.Field<TabControl>(form, "tabs").TabPages[1];
             Ui.Find<TextBox>(page, "V.Norritec").Text = "xin chao";
@@ -132,20 +131,20 @@ namespace IxsatiaSuite.Tests
             Assert.Equal("xin chao", File.ReadAllText(Path.Combine(root, "Data", "AutoChat")));
             Assert.Equal("xin chao", ManagerSettings.Load(Path.Combine(root, "Data", "IXSATIA.settings.json")).Chat);
             Assert.StartsWith("Đã lưu cấu hình", Ui.Field<ToolStripStatusLabel>(form, "status").Text);
-        }
+        });
 
         [Fact]
-        public void AccountUpFlagsExcludeEachOtherAndWriteTheModFile()
+        public void AccountUpFlagsExcludeEachOtherAndWriteTheModFile() => Ui.Run(() =>
         {
             Ui.Find<CheckBox>(Ui.Field<TabControl>(form, "tabs").TabPages[2], "Wallpaper").Checked = true;
             ManagerSettings saved = ManagerSettings.Load(Path.Combine(root, "Data", "IXSATIA.settings.json"));
             Assert.True(saved.Flags[1]);
             Assert.False(saved.Flags[0]);
             Assert.StartsWith("0|0|0|", File.ReadAllText(Path.Combine(root, "Data", "Mod")));
-        }
+        });
 
         [Fact]
-        public void AutoItemIsAddedThenToggledInTheRegistry()
+        public void AutoItemIsAddedThenToggledInTheRegistry() => Ui.Run(() =>
         {
             Ui.WithDialogs(() => Ui.Click(Ui.Find<Button>(Ui.Field<TabControl>(form, "tabs").TabPages[2], "+ Thêm item")), dialog =>
             {
@@ -159,15 +158,15 @@ namespace IxsatiaSuite.Tests
             Assert.False(item.Enabled);
             ((CheckBox)Ui.All(form).First(control => control.Name == "CustomItem_521")).Checked = true;
             Assert.True(CustomAutoItems.Decode(preferences.Read("Game1.IXSATIA.CustomItems.v1")).Single().Enabled);
-        }
+        });
 
         [Fact]
-        public void TutorialAndInformationTabsShowTheirTexts()
+        public void TutorialAndInformationTabsShowTheirTexts() => Ui.Run(() =>
         {
             TabControl tabs = Ui.Field<TabControl>(form, "tabs");
             TextBox tutorial = (TextBox)Ui.All(tabs.TabPages[3]).Single(control => control.Name == "TutorialCommands");
             Assert.StartsWith("1. Phím Tắt\r\n", tutorial.Text);
             Assert.Contains(Ui.All(tabs.TabPages[4]), control => control.Text.StartsWith("Nếu Ae Muốn Donate"));
-        }
+        });
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -93,6 +94,45 @@ namespace IxsatiaSuite.Tests
         public static void Answer(Form dialog, DialogResult result)
         {
             dialog.DialogResult = result;
+        }
+
+        /// <summary>
+        /// Runs body on the one thread that every test's windows share, as each program keeps its
+        /// windows on its main thread. Mono's WinForms posts every await's continuation to the
+        /// thread that made the first window, so a window on any other thread waits for it forever.
+        /// </summary>
+        public static T Run<T>(Func<T> body)
+        {
+            T result = default(T);
+            Exception failure = null;
+            using (System.Threading.ManualResetEventSlim done = new System.Threading.ManualResetEventSlim())
+            {
+                Jobs.Add(() =>
+                {
+                    try { result = body(); }
+                    catch (Exception e) { failure = e; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+            return result;
+        }
+
+        public static void Run(Action body)
+        {
+            Run<object>(() => { body(); return null; });
+        }
+
+        static readonly BlockingCollection<Action> Jobs = StartWindowThread();
+
+        static BlockingCollection<Action> StartWindowThread()
+        {
+            BlockingCollection<Action> jobs = new BlockingCollection<Action>();
+            System.Threading.Thread thread = new System.Threading.Thread(() => { foreach (Action job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.Start();
+            return jobs;
         }
 
         public static string TempRoot()
