@@ -2,7 +2,7 @@ using System.Windows.Forms;
 
 namespace App.Activation;
 
-internal static class Program
+internal static partial class Program
 {
     public static void ConfigureApplication()
     {

@@ -4,7 +4,7 @@ using EncodedStrings;
 
 namespace App.Activation;
 
-internal static class Program2
+internal static partial class Program
 {
     [STAThread]
     private static void Main()
@@ -15,8 +15,8 @@ internal static class Program2
         try
         {
             Program.ConfigureApplication();
-        if (!firstRun) { MessageBox.Show(StringTable.GetString246(), StringTable.GetString004()); return; }
-        Application.Run(new MainForm());
+            if (!firstRun) { MessageBox.Show(StringTable.GetString246(), StringTable.GetString004()); return; }
+            Application.Run(new MainForm());
         }
         finally
         {
