@@ -60,7 +60,7 @@ internal sealed class MainForm : Form
 
     private void ShowLicence()
     {
-        using var form = new ActivationForm2(
+        using var form = new LicenseStatusForm(
             () => new LicenseStatus(client.State, client.CanControl, client.Lease?.LicenseExpiresAt, client.LastError),
             key => client.ActivateAsync(key),
             () => client.RefreshAsync());

@@ -10,7 +10,7 @@ namespace App.Activation;
 /// Dialog that reads the license state and runs activation or refresh through the three delegates
 /// passed in. It holds no license state of its own and re-reads it after each successful call.
 /// </summary>
-internal sealed class ActivationForm2 : Form
+internal sealed class LicenseStatusForm : Form
 {
     private readonly Func<LicenseStatus> getStatus;
     private readonly Func<string, Task> activate;
@@ -25,7 +25,7 @@ internal sealed class ActivationForm2 : Form
     private readonly Button activateButton = MainForm.CreateButton(StringTable.GetString144());
     private readonly Button refreshButton = MainForm.CreateButton(StringTable.GetString145());
 
-    public ActivationForm2(Func<LicenseStatus> getStatus, Func<string, Task> activate, Func<Task> refresh)
+    public LicenseStatusForm(Func<LicenseStatus> getStatus, Func<string, Task> activate, Func<Task> refresh)
     {
         this.getStatus = getStatus;
         this.activate = activate;
