@@ -15,7 +15,7 @@ internal sealed class ActivationForm : Form
     {
         AutoSize = true,
         MaximumSize = new Size(440, 0),
-        ForeColor = Color.FromArgb(143, 161, 184)
+        ForeColor = MainForm.MutedTextColor
     };
     private readonly Button activateButton = MainForm.CreateButton(StringTable.GetString132());
 

@@ -79,7 +79,7 @@ internal sealed class GameServerForm : Form
             catch (ArgumentException) { MessageBox.Show(this, StringTable.GetString394()); }
         };
         // Row 3 holds the server fields panel and gets 74 pixels. Every other row gets 44.
-        for (var i = 0; i < 7; i++) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, i == 3 ? 74f : 44f));
+        for (var i = 0; i < layout.RowCount; i++) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, i == 3 ? 74f : 44f));
         Controls.Add(layout); ReloadServerList();
     }
     private void ReloadServerList()

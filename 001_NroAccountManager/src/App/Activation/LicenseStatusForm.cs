@@ -67,9 +67,9 @@ internal sealed class LicenseStatusForm : Form
         AddRow(table, StringTable.GetString150(), expiryLabel);
 
         var keyLabel = new Label { Text = StringTable.GetString151(), AutoSize = true, ForeColor = MainForm.MutedTextColor };
-        activateButton.Click += new EventHandler(OnActivateClick);
-        refreshButton.Click += new EventHandler(OnRefreshClick);
-        keyTextBox.KeyDown += new KeyEventHandler(OnKeyTextBoxKeyDown);
+        activateButton.Click += OnActivateClick;
+        refreshButton.Click += OnRefreshClick;
+        keyTextBox.KeyDown += OnKeyTextBoxKeyDown;
         FlowLayoutPanel buttons = new() { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
         buttons.Controls.AddRange([activateButton, refreshButton]);
 

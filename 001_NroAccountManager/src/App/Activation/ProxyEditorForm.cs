@@ -39,17 +39,17 @@ internal sealed class ProxyEditorForm : Form
         var up = new Button { Name = StringTable.GetString259(), Text = StringTable.GetString260(), AutoSize = true }; var down = new Button { Name = StringTable.GetString261(), Text = StringTable.GetString262(), AutoSize = true };
         var delete = new Button { Text = StringTable.GetString263(), AutoSize = true }; var ok = new Button { Name = StringTable.GetString264(), Text = StringTable.GetString265(), AutoSize = true };
         buttons.Controls.AddRange(new Control[] { up, down, delete, ok, status });
-        up.Click += (_, _) => Move(-1); down.Click += (_, _) => Move(1);
+        up.Click += (_, _) => MoveCurrentRow(-1); down.Click += (_, _) => MoveCurrentRow(1);
         delete.Click += (_, _) => { var row = grid.CurrentRow; if (row is not null && !row.IsNewRow) grid.Rows.Remove(row); };
         ok.Click += (_, _) => Save();
         Controls.Add(grid); Controls.Add(header); Controls.Add(buttons);
-        Refresh();
+        RefreshUsage();
     }
     /// <summary>
     /// Rebuilds the usage column from the pool's current counts. The add-row placeholder is
     /// skipped, and a row that fails to parse gets a fixed marker instead of a count.
     /// </summary>
-    private void Refresh()
+    private void RefreshUsage()
     {
         var counts = pool.Counts();
         foreach (DataGridViewRow row in grid.Rows)
@@ -68,7 +68,7 @@ internal sealed class ProxyEditorForm : Form
         var proxy = new SocksProxy(Cell(StringTable.GetString249(), row), port, Cell(StringTable.GetString236(), row), Convert.ToString(row.Cells[StringTable.GetString253()].Value) ?? StringTable.GetString030());
         proxy.Validate(); return proxy;
     }
-    private void Move(int direction)
+    private void MoveCurrentRow(int direction)
     {
         // Commit any in-progress edit first, or the typed text would be lost when the row is
         // copied and removed.
