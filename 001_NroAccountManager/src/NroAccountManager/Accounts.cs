@@ -353,8 +353,8 @@ namespace NroAccountManager
         /// </summary>
         public static void Preview(string root)
         {
-            string message = Path.Combine(root, "Data", "Log");
-            if (File.Exists(message))
+            string pendingRequest = Path.Combine(root, "Data", "Log");
+            if (File.Exists(pendingRequest))
             {
                 throw new IOException("Đang có yêu cầu mở tài khoản. Chờ game nhận tài khoản trước khi xem offline.");
             }

@@ -49,7 +49,7 @@ namespace NroAccountManager
             profile.Validate();
             // Listening starts before Bind. Until then childPid is 0, so IsChild refuses every
             // client.
-            Task.Run(new Func<Task>(Listen));
+            Task.Run(Listen);
         }
 
         internal Task Consumed { get { return consumed.Task; } }

@@ -76,7 +76,7 @@ namespace NroAccountManager
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Task.Run(new Action(Accept));
+            Task.Run(Accept);
         }
 
         private void Accept()
@@ -180,7 +180,7 @@ namespace NroAccountManager
                 {
                     continue;
                 }
-            try { client.Send(cmd, data); sent++; }
+                try { client.Send(cmd, data); sent++; }
                 catch (Exception)
                 {
                     if (Error != null)

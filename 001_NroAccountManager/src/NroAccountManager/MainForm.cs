@@ -327,12 +327,12 @@ namespace NroAccountManager {
             // The cache path must resolve inside the manager root and end in a folder named "Data
             // Game", or nothing is deleted. With root C:\Q the prefix is "C:\Q\", so "C:\Q2\Data
             // Game" is refused even though it starts with "C:\Q".
-            string rootPath = Path.GetFullPath(GameCache.GetDirectory(root));
+            string cachePath = Path.GetFullPath(GameCache.GetDirectory(root));
             // The separator is trimmed and then added back, so the prefix ends in exactly one
             // separator whether or not root had one.
             string managerRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (!rootPath.StartsWith(managerRoot, StringComparison.OrdinalIgnoreCase) ||
-                new DirectoryInfo(rootPath).Name != "Data Game")
+            if (!cachePath.StartsWith(managerRoot, StringComparison.OrdinalIgnoreCase) ||
+                new DirectoryInfo(cachePath).Name != "Data Game")
                 throw new IOException("\u0110\u01b0\u1eddng d\u1eabn cache kh\u00f4ng h\u1ee3p l\u1ec7.");
             GameCache.Clear(root);
             Status("\u0110\u00e3 x\u00f3a cache Data Game; gi\u1eef t\u00e0i kho\u1ea3n.");                
@@ -378,7 +378,7 @@ namespace NroAccountManager {
             ButtonAt(page, "\u0110\u1ebfn Map", 886, 363, 90, 39, delegate { Send(8, Number(map, 0, 2000), 1); }, false);
             string[] itemNames = { "Cu\u1ed3ng N\u1ed9", "B\u1ed5 Huy\u1ebft", "B\u1ed5 Kh\u00ed", "Gi\u00e1p X\u00ean", "\u1ea8n Danh" };
             int[] itemIds = { 381, 382, 383, 384, 379 };
-            for (int i = 0; i < 5; i++) { int item = itemIds[i]; ButtonAt(page, itemNames[i], 12 + i * 142, 428, 118, 39, delegate { Send(9, item, 1); }, false); }
+            for (int i = 0; i < itemNames.Length; i++) { int item = itemIds[i]; ButtonAt(page, itemNames[i], 12 + i * 142, 428, 118, 39, delegate { Send(9, item, 1); }, false); }
             TextBox itemId = TextAt(page, "ID Item", 758, 434, 90);
             ButtonAt(page, "D\u00f9ng", 886, 428, 90, 39, delegate { Send(9, Number(itemId, 0, 32767), 1); }, false);
         }
@@ -452,7 +452,7 @@ namespace NroAccountManager {
         /// The registry path comes from the first *_Data folder whose app.info has two non-empty
         /// lines (vendor, product). Without one, built-in names are used.
         /// </summary>
-        IxsatiaWindowsPreferences ItemPreferences() {
+        IxsatiaWindowsPreferences GamePreferences() {
             string vendor = "Brasanix", product = "Chú Bé Rồng";
             foreach (string directory in Directory.GetDirectories(root, "*_Data", SearchOption.TopDirectoryOnly)) {
                 string info = Path.Combine(directory, "app.info");
@@ -470,13 +470,13 @@ namespace NroAccountManager {
         /// </summary>
         void LoadCustomItems() {
             customItems = smokeReport == null
-                ? CustomAutoItems.Decode(ItemPreferences().Read("Game1.IXSATIA.CustomItems.v1"))
+                ? CustomAutoItems.Decode(GamePreferences().Read("Game1.IXSATIA.CustomItems.v1"))
                 : new List<CustomAutoItem>();
         }
 
         void SaveCustomItems(IList<CustomAutoItem> value) {
             string encoded = CustomAutoItems.Encode(value);
-            if (smokeReport == null) ItemPreferences().Write("Game1.IXSATIA.CustomItems.v1", encoded);
+            if (smokeReport == null) GamePreferences().Write("Game1.IXSATIA.CustomItems.v1", encoded);
         }
 
         string CustomAutoItemsPayload() { return CustomAutoItems.Encode(customItems); }
@@ -496,7 +496,7 @@ namespace NroAccountManager {
                 Flag(customItemsBox, names[index], 18 + index, 12 + (index % 6) * 155, 26 + (index / 6) * 40);
             for (int index = 0; index < customItems.Count; index++) {
                 CustomAutoItem item = customItems[index];
-                int slot = index + 8;
+                int slot = index + names.Length;
                 CheckBox check = new CheckBox {
                     Name = "CustomItem_" + item.Id,
                     Text = item.Name, Checked = item.Enabled,
@@ -528,7 +528,7 @@ namespace NroAccountManager {
             }
             // The add button takes the next free slot. With 4 custom items addIndex is 12, so it
             // sits on row 2 and the box grows to 26 + 3 × 40 = 146 px; 106 is the minimum.
-            int addIndex = 8 + customItems.Count;
+            int addIndex = names.Length + customItems.Count;
             ButtonAt(customItemsBox, "+ Thêm item", 12 + (addIndex % 6) * 155,
                 24 + (addIndex / 6) * 40, 140, 30, AddCustomItem, false);
             customItemsBox.Height = Math.Max(106, 26 + (addIndex / 6 + 1) * 40);
@@ -853,7 +853,7 @@ namespace NroAccountManager {
         /// </summary>
         void LoadLaunchTabs() {
             if (smokeReport != null) return;
-            string encoded = ItemPreferences().Read(LaunchTabsKey);
+            string encoded = GamePreferences().Read(LaunchTabsKey);
             if (string.IsNullOrEmpty(encoded)) return;
             try {
                 using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(encoded), false))
@@ -888,7 +888,7 @@ namespace NroAccountManager {
                     writer.Write(entry.Value);
                 }
                 writer.Flush();
-                ItemPreferences().Write(LaunchTabsKey, Convert.ToBase64String(stream.ToArray()));
+                GamePreferences().Write(LaunchTabsKey, Convert.ToBase64String(stream.ToArray()));
             }
         }
     }

@@ -59,8 +59,8 @@ namespace NroProtocol
                 uint mode = 1;
                 if (!SetNamedPipeHandleState(h, ref mode, IntPtr.Zero, IntPtr.Zero)) return null;
                 // The request carries this process's own id: pid 4321 sends "LOGIN1|4321\n".
-                int account = (int)GetCurrentProcessId();
-                byte[] request = Encoding.ASCII.GetBytes("LOGIN1|" + account + "\n");
+                uint processId = GetCurrentProcessId();
+                byte[] request = Encoding.ASCII.GetBytes("LOGIN1|" + processId + "\n");
                 // One stopwatch covers both phases. Writing stops at 1500 ms, and reading gets
                 // whatever is left up to 1800 ms.
                 Stopwatch sw = Stopwatch.StartNew();
