@@ -57,15 +57,14 @@ public sealed class BrowserLogin
             // keeps waiting.
             while (true)
             {
-                var accepted = await listener.AcceptTcpClientAsync(cancellation.Token);
-                using var client = accepted;
+                using var client = await listener.AcceptTcpClientAsync(cancellation.Token);
                 using var stream = client.GetStream();
                 using var linkedRead = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
                 // Each connection has three seconds to send and receive. That timeout is swallowed
                 // below, but the overall one is not.
                 linkedRead.CancelAfter(TimeSpan.FromSeconds(3));
                 string? code = null;
-                var state = false;
+                var accepted = false;
                 try
                 {
                     using var bytes = new MemoryStream();
@@ -80,26 +79,26 @@ public sealed class BrowserLogin
                     }
                     // Only the request line is used. For example, "GET /path?q HTTP/1.1" splits
                     // into three parts.
-                    var lines = Encoding.ASCII.GetString(bytes.ToArray()).Split("\r\n")[0].Split(' ');
-                    if (lines.Length == 3 && lines[0] == "GET" && Uri.TryCreate("http://127.0.0.1" + lines[1], UriKind.Absolute, out var callback) && callback.AbsolutePath == Launcher.AuthPath)
+                    var parts = Encoding.ASCII.GetString(bytes.ToArray()).Split("\r\n")[0].Split(' ');
+                    if (parts.Length == 3 && parts[0] == "GET" && Uri.TryCreate("http://127.0.0.1" + parts[1], UriKind.Absolute, out var callback) && callback.AbsolutePath == Launcher.AuthPath)
                     {
                         var values = HttpUtility.ParseQueryString(callback.Query);
                         code = values["code"];
                         var candidate = values["state"];
                         // The code must be 1 to 1024 printable ASCII characters with no space or
                         // comma. Claim runs last, so a malformed code never uses up the state.
-                        state = code is { Length: >= 1 and <= 1024 } && code.All(c => c is >= (char)33 and <= (char)126 and not ',') && candidate is not null && states.Claim(candidate, DateTimeOffset.UtcNow);
+                        accepted = code is { Length: >= 1 and <= 1024 } && code.All(c => c is >= (char)33 and <= (char)126 and not ',') && candidate is not null && states.Claim(candidate, DateTimeOffset.UtcNow);
                     }
-                    var body = Encoding.UTF8.GetBytes(state
+                    var body = Encoding.UTF8.GetBytes(accepted
                         ? "<!doctype html><title>Ixsatia</title><main><h1>Sign in complete</h1><p>Return to the launcher.</p><script>setTimeout(()=>window.close(),500)</script></main>"
                         : "<!doctype html><title>Ixsatia</title><main><h1>Waiting</h1><p>This sign-in response was ignored.</p></main>");
-                    var header = Encoding.ASCII.GetBytes($"HTTP/1.1 {(state ? "200 OK" : "400 Bad Request")}\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\nCache-Control: no-store\r\n\r\n");
+                    var header = Encoding.ASCII.GetBytes($"HTTP/1.1 {(accepted ? "200 OK" : "400 Bad Request")}\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\nCache-Control: no-store\r\n\r\n");
                     await stream.WriteAsync(header, linkedRead.Token);
                     await stream.WriteAsync(body, linkedRead.Token);
                 }
                 catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { }
                 catch (IOException) { }
-                if (state)
+                if (accepted)
                 {
                     return await ExchangeAsync(code!, uri, cancellation.Token);
                 }

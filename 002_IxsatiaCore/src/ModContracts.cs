@@ -103,7 +103,7 @@ public sealed record CommandAck(long RequestSequence, string Status)
         var root = document.RootElement;
         // A missing sequence becomes -1, and GetInt64 throws if the value is not an integer; the
         // lookup is case-sensitive.
-        var sequence = root.TryGetProperty(EnvironmentDiagnostics.Requestsequence, out var s)
+        var sequence = root.TryGetProperty(EnvironmentDiagnostics.RequestSequence, out var s)
             ? s.GetInt64()
             : -1;
         // A missing or null status both become the Unknown value.
@@ -164,7 +164,7 @@ public sealed record ModDiscoveryRecord(
         if (value is null)
         {
             throw new InvalidDataException(
-                EnvironmentDiagnostics.DiscoveryDescriptorWasNnull);
+                EnvironmentDiagnostics.DiscoveryDescriptorWasNull);
         }
 
         if (!value.IsSane)

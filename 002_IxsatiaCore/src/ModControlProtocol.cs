@@ -41,8 +41,7 @@ public static class ModControlProtocol
 
     public static async ValueTask WriteAsync(Stream stream, ModControlFrame frame, CancellationToken cancel = default)
     {
-        var data = Encode(frame);
-        await stream.WriteAsync(data, cancel);
+        await stream.WriteAsync(Encode(frame), cancel);
         await stream.FlushAsync(cancel);
     }
 
